@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Reflection;
 using System.Text.Json;
 using NAudio.CoreAudioApi;
 
@@ -210,7 +211,8 @@ internal static class Program
     {
         try
         {
-            return obj.GetType().GetProperty(name)?.GetValue(obj);
+            const BindingFlags flags = BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase;
+            return obj.GetType().GetProperty(name, flags)?.GetValue(obj) ?? obj.GetType().GetField(name, flags)?.GetValue(obj);
         }
         catch
         {
