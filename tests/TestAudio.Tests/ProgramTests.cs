@@ -96,8 +96,10 @@ public class ProgramTests
     [InlineData("Speakers", null, false, false, "none")]
     [InlineData("HDMI Output", null, true, true, "nameHeuristic")]
     [InlineData("Realtek Digital Output", null, false, true, "nameHeuristic")]
-    [InlineData("LG TV", 5, true, true, "formFactor")]
-    [InlineData("Digital Output", 6, false, true, "formFactor+nameHeuristic")]
+    [InlineData("LG TV", 9, true, true, "formFactor")]
+    [InlineData("Headset", 5, false, false, "none")]
+    [InlineData("Handset", 6, false, false, "none")]
+    [InlineData("AV Receiver", 8, false, true, "formFactor+nameHeuristic")]
     public void DigitalOutputsAreDetected(string name, int? formFactor, bool hdmiOrDp, bool isDigital, string method)
     {
         var (_, output) = Run(new[] { Endpoint("Multimedia", name, formFactor: formFactor) });

@@ -99,7 +99,7 @@ internal static class Program
         if (safeMapped.Contains("DigitalAudioDisplayDevice", StringComparison.OrdinalIgnoreCase))
             return true;
 
-        if (safeRaw.Trim() == "5")
+        if (safeRaw.Trim() == "9")
             return true;
 
         return
@@ -121,7 +121,7 @@ internal static class Program
         var safeRaw = raw ?? "";
         var safeMapped = mapped ?? "";
 
-        if (safeMapped.Contains("SPDIF", StringComparison.OrdinalIgnoreCase) || safeRaw.Trim() == "6")
+        if (safeMapped.Contains("SPDIF", StringComparison.OrdinalIgnoreCase) || safeRaw.Trim() == "8")
             return true;
 
         return
@@ -145,8 +145,8 @@ internal static class Program
 
         return value switch
         {
-            5 => "DigitalAudioDisplayDevice",
-            6 => "SPDIF",
+            9 => "DigitalAudioDisplayDevice",
+            8 => "SPDIF",
             _ => raw
         };
     }
