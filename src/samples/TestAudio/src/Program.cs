@@ -233,11 +233,11 @@ internal static class Program
         }
     }
 
-    private static Guid? GetGuid(object? obj, string name)
+    private static Guid? GetGuid(object obj, string name)
     {
         try
         {
-            var value = GetProp(obj!, name);
+            var value = GetProp(obj, name);
 
             if (value is Guid g)
                 return g;
